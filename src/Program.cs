@@ -14,7 +14,7 @@ internal class Program
         //variables
         string carpeta = "";
         //Realiza respaldo
-        carpeta = $"{DateTime.Now.Year}\\{DateTime.Now.Month.ToString("00")}\\{DateTime.Now.Day.ToString("00")}";
+        carpeta = Path.Combine(DateTime.Now.Year.ToString(), DateTime.Now.Month.ToString("00"), DateTime.Now.Day.ToString("00"));
 
         string loginpath = "";
         /// <summary>
@@ -63,7 +63,7 @@ internal class Program
 
             // The JSON file is read from the executable's folder, and only when no arguments were
             // given.
-            string configFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config\\parametros.json");
+            string configFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "parametros.json");
             if (!File.Exists(configFile))
             {
                 Console.WriteLine("No se han ingresado parametros por linea de comamndos, ni existe el archivo parametros.json");
@@ -103,9 +103,8 @@ internal class Program
         {
             foreach (string arg in args)
             {
-                // Split has no limit, so only the text between the first and second '=' is kept;
-                // --password=a=b yields "a".
-                string[] paramValueArray = arg.Split('=');
+                // Splitting with a limit of 2 keeps any '=' inside the value; --password=a=b yields "a=b".
+                string[] paramValueArray = arg.Split('=', 2);
 
                 string param, value;
 
@@ -201,9 +200,8 @@ internal class Program
         foreach (string database in config.DataBases)
         {
             string db2Backup = database.Trim();
-            // A single-element Path.Combine returns the path unchanged, so mysqldump is resolved
-            // relative to the working directory.
-            string mysqlDumpFile = Path.Combine(new string[] { "Config\\mysqldump" });
+            // The path is relative, so mysqldump is resolved relative to the working directory.
+            string mysqlDumpFile = Path.Combine(new string[] { "Config", "mysqldump" });
             // The timestamp is taken per database at one-second resolution.
             string sqlFile = $"{db2Backup}_{DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss")}.sql";
 
@@ -211,7 +209,7 @@ internal class Program
 
             // System schema names are skipped case-insensitively and never get a dump or a zip
             // entry.
-            if (database.ToUpper() != "INFORMATION_SCHEMA")
+            if (db2Backup.ToUpper() != "INFORMATION_SCHEMA")
             {
 
                 // The .sql name is recorded before the dump runs. Replication later swaps its
