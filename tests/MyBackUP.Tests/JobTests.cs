@@ -22,7 +22,7 @@ public class ServerFixture
 
     public ServerFixture()
     {
-        string sql = $"CREATE USER IF NOT EXISTS '{User}'@'localhost' IDENTIFIED BY '{Password}';"
+        string sql = $"CREATE OR REPLACE USER '{User}'@'localhost' IDENTIFIED BY '{Password}';"
             + $"GRANT SELECT, LOCK TABLES, SHOW VIEW, EVENT, TRIGGER ON *.* TO '{User}'@'localhost';";
         foreach (string db in DataBases)
             sql += $"DROP DATABASE IF EXISTS {db}; CREATE DATABASE {db}; USE {db};"
