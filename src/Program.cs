@@ -72,8 +72,15 @@ internal class Program
             }
             else
             {
-                // This returns null only when the file holds the JSON literal null.
-                config = JsonSerializer.Deserialize<config>(File.ReadAllText(configFile));
+                // This yields null when the file holds the JSON literal null or malformed JSON.
+                try
+                {
+                    config = JsonSerializer.Deserialize<config>(File.ReadAllText(configFile));
+                }
+                catch (JsonException)
+                {
+                    config = null;
+                }
                 if (config == null)
                 {
                     Console.WriteLine("La estructura del archivo config.json no es válida");
@@ -146,12 +153,16 @@ internal class Program
                 }
             }
 
-            // A non-numeric or negative --puerto makes Convert.ToUInt32 throw here, ending the
-            // program.
+            // A non-numeric or negative --puerto is reported and ends the program.
+            if (!uint.TryParse(port, out uint puerto))
+            {
+                Console.WriteLine("El valor de --puerto no es válido");
+                return;
+            }
             config = new config
             {
                 Host = host,
-                Port = Convert.ToUInt32(port),
+                Port = puerto,
                 User = user,
                 Password = password ?? "",
                 DataBases = databases.Split(","),
@@ -212,9 +223,6 @@ internal class Program
             if (db2Backup.ToUpper() != "INFORMATION_SCHEMA")
             {
 
-                // The .sql name is recorded before the dump runs. Replication later swaps its
-                // extension for .zip.
-                listZipsFiles.Add(sqlFile);
                 if ((config.LoginPath ?? "") == "")
                 {
                     //Si loginpath no existe usar esta linea de comando para respaldar
@@ -233,6 +241,9 @@ internal class Program
                     //Comprime el respaldo
                     if (CreateTarGZ(Path.Combine(backuppath, carpeta), sqlFile))
                     {
+                        // Only a zip made here is recorded. Replication later swaps its extension
+                        // for .zip.
+                        listZipsFiles.Add(sqlFile);
                         File.Delete(fullSqlFilePath);
                     }
 
@@ -311,8 +322,8 @@ internal class Program
         {
             string zipFileName = Path.GetFileNameWithoutExtension(fileToAdd)+".zip";
             string fullFilePath = Path.Combine(path, fileToAdd);
-            // ZipArchiveMode.Create fails if the .zip already exists. The catch below then returns
-            // false, and the raw .sql file is kept.
+            // ZipArchiveMode.Create fails if the .zip already exists. The catch below then prints
+            // the error and returns false, and the raw .sql file is kept.
             using (ZipArchive archive = ZipFile.Open(Path.Combine(path, zipFileName), ZipArchiveMode.Create))
             {
                 // The entry holds only the bare file name, so the archive carries no folder
@@ -321,8 +332,9 @@ internal class Program
             }
             return true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Console.WriteLine(ex.Message);
             return false;
         }
     }
@@ -370,7 +382,7 @@ internal class Program
             _ProcessStartInfo.UseShellExecute = false;
             _ProcessStartInfo.CreateNoWindow = false;
 
-            Process _Process = new Process();
+            using Process _Process = new Process();
             _Process.StartInfo = _ProcessStartInfo;
             _Process.Start();
 

@@ -106,6 +106,14 @@ public class JobTests : IClassFixture<ServerFixture>, IDisposable
             "--backuppath=bk", "--replicatepath=rep");
         AssertBackedUp("bk");
         AssertBackedUp("rep");
+
+        // Sin Config/mysqldump ningún respaldo se genera, y la réplica no tiene nada que copiar.
+        File.Delete(Path.Combine(work, "Config", "mysqldump"));
+        string output = Run(null, $"--usuario={User}", $"--password={Password}", "--databases=mybk_tienda",
+            "--backuppath=sin", "--replicatepath=sin_rep");
+        Assert.Contains("No se generado el backup para la base de datos [mybk_tienda]", output);
+        Assert.DoesNotContain("Unhandled exception", output);
+        Assert.Empty(Dumps("sin_rep"));
     }
 
     [Fact]
