@@ -239,7 +239,7 @@ internal class Program
                 if (File.Exists(fullSqlFilePath))
                 {
                     //Comprime el respaldo
-                    if (CreateTarGZ(Path.Combine(backuppath, carpeta), sqlFile))
+                    if (CreateZip(Path.Combine(backuppath, carpeta), sqlFile))
                     {
                         // Only a zip made here is recorded. Replication later swaps its extension
                         // for .zip.
@@ -273,7 +273,7 @@ internal class Program
             foreach (string fileItem in listZipsFiles)
             {
                 // A name like name_yyyy_MM_dd_HH_mm_ss.sql becomes name_yyyy_MM_dd_HH_mm_ss.zip,
-                // matching what CreateTarGZ produced.
+                // matching what CreateZip produced.
                 string fileName = Path.ChangeExtension(fileItem, ".zip");
 
                 string fullSqlFilePath = Path.Combine(backuppath, carpeta, fileName);
@@ -316,7 +316,7 @@ internal class Program
     /// <param name="path"></param>
     /// <param name="fileToAdd"></param>
     /// <returns></returns>
-    internal static bool CreateTarGZ(string path, string fileToAdd)
+    internal static bool CreateZip(string path, string fileToAdd)
     {
         try
         {

@@ -15,12 +15,12 @@ public class RuleTests
     }
 
     [Fact]
-    public void CreateTarGZKeepsTheSqlWhenTheZipExists()
+    public void CreateZipKeepsTheSqlWhenTheZipExists()
     {
         string dir = Directory.CreateTempSubdirectory("mybk").FullName;
         File.WriteAllText(Path.Combine(dir, "db.sql"), "");
         File.WriteAllText(Path.Combine(dir, "db.zip"), "");
-        Assert.False(Program.CreateTarGZ(dir, "db.sql"));
+        Assert.False(Program.CreateZip(dir, "db.sql"));
         Assert.True(File.Exists(Path.Combine(dir, "db.sql")));
         Directory.Delete(dir, true);
     }
