@@ -276,9 +276,9 @@ internal class Program
                 // matching what CreateZip produced.
                 string fileName = Path.ChangeExtension(fileItem, ".zip");
 
-                string fullSqlFilePath = Path.Combine(backuppath, carpeta, fileName);
+                string fullZipFilePath = Path.Combine(backuppath, carpeta, fileName);
                 // Existing copies at the destination are overwritten.
-                File.Copy(fullSqlFilePath, Path.Combine(config.ReplicationPath, carpeta, fileName), true);
+                File.Copy(fullZipFilePath, Path.Combine(config.ReplicationPath, carpeta, fileName), true);
             }
         }
 
@@ -421,11 +421,11 @@ public class config
             {
                 // Splitting with a limit of 2 keeps any '=' inside the value. Keys are matched
                 // case-insensitively, and unknown keys are ignored.
-                string[] value2 = item.Split('=', 2);
-                key = value2[0].Trim().ToLower();
-                if (value2.Length > 1)
+                string[] keyValueArray = item.Split('=', 2);
+                key = keyValueArray[0].Trim().ToLower();
+                if (keyValueArray.Length > 1)
                 {
-                    val = value2[1];
+                    val = keyValueArray[1];
 
                     switch (key)
                     {
