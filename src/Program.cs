@@ -212,7 +212,7 @@ internal class Program
         {
             string db2Backup = database.Trim();
             // The path is relative, so mysqldump is resolved relative to the working directory.
-            string mysqlDumpFile = Path.Combine(new string[] { "Config", "mysqldump" });
+            string mysqlDumpFile = Path.Combine("Config", "mysqldump");
             // The timestamp is taken per database at one-second resolution.
             string sqlFile = $"{db2Backup}_{DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss")}.sql";
 
@@ -259,11 +259,6 @@ internal class Program
         //Crea respaldos en la URI especificada por ReplicationPath
         if (config.ReplicationPath != "")
         {
-            if (!CreaRutas(Path.Combine(config.ReplicationPath, carpeta), out errormsg))
-            {
-                Console.WriteLine(errormsg);
-                return;
-            }
             if (!CreaRutas(Path.Combine(config.ReplicationPath, carpeta), out errormsg))
             {
                 Console.WriteLine(errormsg);
@@ -433,10 +428,9 @@ public class config
                             this.Host = val;
                             break;
                         case "port":
-                            uint p = 3306;
                             // An unparsable port leaves the existing Port unchanged. For example,
                             // "Server=db;Port=x;Uid=u" sets Host and User only.
-                            if (uint.TryParse(val, out p))
+                            if (uint.TryParse(val, out uint p))
                             {
                                 this.Port = p;
                             }
